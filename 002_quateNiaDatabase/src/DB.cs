@@ -48,6 +48,7 @@ namespace quateNia.Database {
         private string m_masterTableName = "";
 
         private bool m_keyFieldNumeric = true;              // If True, key field is a number; if False, it is a text string
+        private int m_recordNumber = 0;                     // Card number of the record last read
 
         private Hashtable m_tables = new Hashtable();       // List of the tables in the query
         private bool m_allowDBUpdate = true;                // True if the database can be updated; False if it is a read only database
@@ -422,7 +423,7 @@ namespace quateNia.Database {
                             m_fields[column].m_value = row[column];
                         }
                     }
-                    recordNumber = (int)row["PSYS_SERIAL"];
+                    m_recordNumber = (int)row["PSYS_SERIAL"];
                     status = true;
                 }
                 adapter.Dispose();
@@ -462,6 +463,52 @@ namespace quateNia.Database {
                 }
             }
             return status;
+        }
+
+        /// <summary>
+        /// Count the records of the key table whose card number compares to the given one.
+        /// </summary>
+        private int CountRecords(string comparison, int cardNumber) {
+            int count = 0;
+            try {
+                string sql = string.Format("SELECT COUNT(*) FROM [{0}] WHERE [PSYS_SERIAL] {1} ?", m_masterTableName, comparison);
+                if (!m_isTSql) {
+                    sql = sql.Replace("[", "");
+                    sql = sql.Replace("]", "");
+                }
+                bool closeConnection = false;
+                if (m_connection == null) {
+                    Open();
+                    closeConnection = true;
+                }
+                OdbcCommand command = new OdbcCommand();
+                command.Connection = m_connection;
+                command.CommandType = CommandType.Text;
+                command.CommandText = sql;
+                command.Parameters.Add("@serial", OdbcType.Int).Value = cardNumber;
+                count = Convert.ToInt32(command.ExecuteScalar());
+                command.Dispose();
+                if (closeConnection) {
+                    Close();
+                }
+            } catch (Exception ex) {
+                DisplayException(ex);
+            }
+            return count;
+        }
+
+        /// <summary>
+        /// Get the number of records, leaving out those whose card number is 0.
+        /// </summary>
+        public int GetNumberOfRecords() {
+            return CountRecords("<>", 0);
+        }
+
+        /// <summary>
+        /// True when no record has a card number above that of the record last read.
+        /// </summary>
+        public bool IsEOF() {
+            return CountRecords(">", m_recordNumber) == 0;
         }
 
         /// <summary>

@@ -8,6 +8,7 @@ using Microsoft.Win32;
 using System.Globalization;
 using System.IO;
 using System.Management;
+using quateNia.Utilities;
 
 namespace quateNia.Key
 {

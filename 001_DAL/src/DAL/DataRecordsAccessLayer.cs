@@ -18,7 +18,7 @@ namespace DAL
     {
 
 
-        private quateNia.Database.DataRecords m_dataRecords;
+        private quateNia.Database.DB m_dataRecords;
         private string m_cardPath = "";
         private string m_cardName = "";
         private bool m_tSQL = false;
