@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data.Odbc;
 using System.IO;
 using System.Windows.Forms;
 using Mono.Data.Sqlite;
@@ -7,10 +8,29 @@ using Mono.Data.Sqlite;
 namespace BackEnd.Tests
 {
     /// <summary>
-    /// Card configuration files made from cardconfig.sql, and the boxes that DB shows.
+    /// Card configuration files made from cardconfig.sql, the product database, and the boxes that DB shows.
     /// </summary>
     static class Fixtures
     {
+        public const string Dsn = "BackEndTests";
+
+        /// <summary>
+        /// Runs SQL on the product database and gives the first value it selects.
+        /// </summary>
+        public static object Sql(string sql, params object[] values)
+        {
+            using (OdbcConnection connection = new OdbcConnection("DSN=" + Dsn))
+            using (OdbcCommand command = new OdbcCommand(sql, connection))
+            {
+                connection.Open();
+                foreach (object value in values)
+                {
+                    command.Parameters.AddWithValue("?", value);
+                }
+                return command.ExecuteScalar();
+            }
+        }
+
         /// <summary>
         /// Makes a card configuration file with the given CARDCONFIG settings (name, value pairs),
         /// FIELDCONFIG rows (table, field; FIELDINDEX counts from 1) and FIELDRELATIONSHIPS rows

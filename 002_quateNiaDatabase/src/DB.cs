@@ -306,6 +306,10 @@ namespace quateNia.Database {
                 } else {
                     sql = string.Format("{0} {1} ", m_basicSelect, where);
                 }
+                if (!m_isTSql) {
+                    sql = sql.Replace("[", "");
+                    sql = sql.Replace("]", "");
+                }
                 Open();
                 OdbcDataAdapter adapter = new OdbcDataAdapter();
                 new OdbcCommandBuilder(adapter);
@@ -407,6 +411,10 @@ namespace quateNia.Database {
                 } else {
                     sql = string.Format("{0} {1} ", m_basicSelect, where);
                 }
+                if (!m_isTSql) {
+                    sql = sql.Replace("[", "");
+                    sql = sql.Replace("]", "");
+                }
                 Open();
                 OdbcDataAdapter adapter = new OdbcDataAdapter();
                 new OdbcCommandBuilder(adapter);
@@ -444,7 +452,7 @@ namespace quateNia.Database {
                 status = RenumberCardNumber(recordNumber, 0);
             } else {
                 try {
-                    string sql = string.Format("DELETE [{0}] WHERE [PSYS_SERIAL] = {1}", m_masterTableName, recordNumber);
+                    string sql = string.Format("DELETE FROM [{0}] WHERE [PSYS_SERIAL] = {1}", m_masterTableName, recordNumber);
                     if (!m_isTSql) {
                         sql = sql.Replace("[", "");
                         sql = sql.Replace("]", "");
@@ -867,7 +875,7 @@ namespace quateNia.Database {
                     if (m_tables.Count == 1) {
                         where = string.Format("[PSYS_SERIAL] = {0}", recordNumber);
                     } else {
-                        string foreignKey = "";
+                        string foreignKey = m_keyField;
                         foreach (FieldsRelationships relationship in m_relationships) {
                             if (relationship.m_table == table.Key.ToString()) {
                                 foreignKey = relationship.m_foreignKeyField;
@@ -1103,6 +1111,10 @@ namespace quateNia.Database {
                             sql = string.Format("UPDATE [{0}].[{1}] SET {2}, [{3}] = ? WHERE {4} ", m_keyTableOwner, m_photoTable, where, photoField, where);
                         } else {
                             sql = string.Format("UPDATE [{0}] SET {1}, [{2}] = ? WHERE {3} ", m_photoTable, where, photoField, where);
+                        }
+                        if (!m_isTSql) {
+                            sql = sql.Replace("[", "");
+                            sql = sql.Replace("]", "");
                         }
                         adapter.UpdateCommand.CommandText = sql;
                         adapter.UpdateCommand.Parameters.Add("@file", OdbcType.Image, content.Length).Value = content;
