@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using DAL;
 using quateNia.Database;
 using Xunit;
 
@@ -13,27 +14,40 @@ namespace BackEnd.Tests
             "CARDS", "WEIGHT", "CARDS", "ACTIVE", "CARDS", "GRADE", "CARDS", "BORN", "CARDS", "PSYS_SERIAL" };
 
         /// <summary>
-        /// A DB on the card configuration, initialised with the key field type read from the schema.
+        /// A card configuration on the product database with the given settings, fields and relationships.
         /// </summary>
-        static DB Open(string[] settings, string[] fields, params string[] relationships)
+        static string Config(string[] settings, string[] fields, params string[] relationships)
         {
-            DB db = new DB(Fixtures.CardConfig(new[] { "SOURCEDBQ", Fixtures.Dsn }.Concat(settings).ToArray(), fields, relationships), false);
-            Assert.True(db.Initialise("", "", -1));
-            return db;
+            return Fixtures.CardConfig(new[] { "SOURCEDBQ", Fixtures.Dsn }.Concat(settings).ToArray(), fields, relationships);
         }
 
         /// <summary>
-        /// A new empty CARDS table (text key field ID) and a DB on it.
+        /// A new empty CARDS table (text key field ID) and its card configuration.
         /// </summary>
-        static DB Cards(params string[] settings)
+        internal static string CardsConfig(params string[] settings)
         {
             Fixtures.Sql("DROP TABLE IF EXISTS CARDS");
             Fixtures.Sql("CREATE TABLE CARDS (ID VARCHAR(20) PRIMARY KEY, NAME VARCHAR(50), AGE INT, SIZE SMALLINT, HEIGHT FLOAT, " +
                 "WEIGHT DOUBLE, ACTIVE BIT, GRADE CHAR(1), BORN DATETIME, PSYS_SERIAL INT)");
-            return Open(CardSettings.Concat(settings).ToArray(), CardFields);
+            return Config(CardSettings.Concat(settings).ToArray(), CardFields);
         }
 
-        static void SaveCard(DB db, string id, int cardNumber)
+        /// <summary>
+        /// A DB on the card configuration, initialised with the key field type read from the schema.
+        /// </summary>
+        internal static DB Open(string cardPath)
+        {
+            DB db = new DB(cardPath, false);
+            Assert.True(db.Initialise("", "", -1));
+            return db;
+        }
+
+        static DB Cards(params string[] settings)
+        {
+            return Open(CardsConfig(settings));
+        }
+
+        internal static void SaveCard(DB db, string id, int cardNumber)
         {
             db.New();
             db.SetField("USERINFO1", id);
@@ -45,7 +59,7 @@ namespace BackEnd.Tests
             return Convert.ToInt64(Fixtures.Sql("SELECT COUNT(*) FROM " + table));
         }
 
-        static void NoBoxes(Action action)
+        internal static void NoBoxes(Action action)
         {
             Assert.Empty(Fixtures.CloseBoxes(action));
         }
@@ -108,8 +122,8 @@ namespace BackEnd.Tests
                 Fixtures.Sql("DROP TABLE IF EXISTS PEOPLE, ADDR");
                 Fixtures.Sql("CREATE TABLE PEOPLE (PID INT PRIMARY KEY, NAME VARCHAR(50), PSYS_SERIAL INT)");
                 Fixtures.Sql("CREATE TABLE ADDR (PID INT, CITY VARCHAR(50))");
-                DB db = Open(new[] { "KEYTABLENAME", "PEOPLE", "TABLEKEY", "PID" },
-                    new[] { "PEOPLE", "PID", "PEOPLE", "NAME", "ADDR", "PID", "ADDR", "CITY" }, "PID", "PID", "ADDR");
+                DB db = Open(Config(new[] { "KEYTABLENAME", "PEOPLE", "TABLEKEY", "PID" },
+                    new[] { "PEOPLE", "PID", "PEOPLE", "NAME", "ADDR", "PID", "ADDR", "CITY" }, "PID", "PID", "ADDR"));
                 db.SetField("USERINFO1", 7);
                 db.SetField("USERINFO2", "Ann");
                 db.SetField("USERINFO3", 7);
@@ -147,7 +161,7 @@ namespace BackEnd.Tests
                 SaveCard(deleting, "A2", 2);
                 Assert.True(deleting.Delete(1));
                 Assert.Equal(1, Count("CARDS"));
-                DB renumbering = Open(CardSettings, CardFields);
+                DB renumbering = Open(Config(CardSettings, CardFields));
                 Assert.True(renumbering.Delete(2));
                 Assert.Equal(0, Fixtures.Sql("SELECT PSYS_SERIAL FROM CARDS WHERE ID = ?", "A2"));
                 Assert.Equal(0, renumbering.GetNumberOfRecords());
@@ -188,7 +202,7 @@ namespace BackEnd.Tests
                 Assert.Equal(photoA, File.ReadAllBytes(file));
                 Assert.True(db.LoadPhoto(2, file, "A1", true));
                 Assert.Equal(photoB.Skip(78), File.ReadAllBytes(file));
-                Assert.False(Open(CardSettings, CardFields).SavePhoto(1, file, "A2"));
+                Assert.False(Open(Config(CardSettings, CardFields)).SavePhoto(1, file, "A2"));
                 Assert.Equal(1, Count("PHOTOS"));
                 File.Delete(file);
             });
@@ -210,6 +224,29 @@ namespace BackEnd.Tests
                 Assert.True(db.IsEOF());
                 Assert.True(db.Read(1));
                 Assert.False(db.IsEOF());
+            });
+        }
+    }
+
+    public class DataRecordsAccessLayerTests
+    {
+        [Fact]
+        public void FrontEndReachesTheRecordsThroughTheLayer()
+        {
+            DbTests.NoBoxes(() =>
+            {
+                string cardPath = DbTests.CardsConfig();
+                DRAL.m_dataAccessLayer = new DataRecordsAccessLayer(cardPath, false, "", "");
+                Assert.Equal(0, DRAL.m_dataAccessLayer.GetNumberOfRecords());
+                Assert.True(DRAL.m_dataAccessLayer.IsEOF());
+                DB db = DbTests.Open(cardPath);
+                DbTests.SaveCard(db, "A1", 1);
+                DbTests.SaveCard(db, "A2", 2);
+                Assert.Equal(2, DRAL.m_dataAccessLayer.GetNumberOfRecords());
+                Assert.False(DRAL.m_dataAccessLayer.IsEOF());
+                int month, day, year;
+                DRAL.m_dataAccessLayer.GetRecordDate(out month, out day, out year);
+                Assert.Equal(DateTime.Today, new DateTime(year, month, day));
             });
         }
     }

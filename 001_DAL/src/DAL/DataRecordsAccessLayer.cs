@@ -29,6 +29,21 @@ namespace DAL
         private int m_serialStart;
 
         /// <summary>
+        /// Opens the records of the card configuration, the key field type read from the schema,
+        /// and dates them today.
+        /// </summary>
+        public DataRecordsAccessLayer(string cardPath, bool tSQL, string username, string password)
+        {
+            m_cardPath = cardPath;
+            m_tSQL = tSQL;
+            m_day = DateTime.Today.Day;
+            m_month = DateTime.Today.Month;
+            m_year = DateTime.Today.Year;
+            m_dataRecords = new DB(m_cardPath, m_tSQL);
+            m_dataRecords.Initialise(username, password, -1);
+        }
+
+        /// <summary>
         /// Parameter order is month, day, year, so callers must not assume day-first order.
         /// </summary>
         public void GetRecordDate(out Int32 month, out Int32 day, out Int32 year)
@@ -43,8 +58,7 @@ namespace DAL
         /// </summary>
         public int GetNumberOfRecords()
         {
-            // Delegates to m_dataRecords, which must be set before this is called or it throws a
-            // NullReferenceException.
+            // Delegates to m_dataRecords, which the constructor opens.
             return m_dataRecords.GetNumberOfRecords();      
         }
 
