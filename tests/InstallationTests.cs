@@ -60,7 +60,7 @@ namespace BackEnd.Tests
         public void InitialisesFromTheCardConfiguration()
         {
             string path = Fixtures.CardConfig(
-                new[] { "SOURCEDBQ", "BackEndTests", "KEYTABLENAME", "CARDS", "TABLEKEY", "ID" },
+                new[] { "SOURCEDBQ", Fixtures.Dsn, "KEYTABLENAME", "CARDS", "TABLEKEY", "ID" },
                 new[] { "CARDS", "ID", "CARDS", "NAME" });
             Assert.True(new DB(path, false).Initialise("", "", 0));
             File.Delete(path);

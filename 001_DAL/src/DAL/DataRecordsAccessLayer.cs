@@ -36,9 +36,10 @@ namespace DAL
         {
             m_cardPath = cardPath;
             m_tSQL = tSQL;
-            m_day = DateTime.Today.Day;
-            m_month = DateTime.Today.Month;
-            m_year = DateTime.Today.Year;
+            DateTime today = DateTime.Today;
+            m_day = today.Day;
+            m_month = today.Month;
+            m_year = today.Year;
             m_dataRecords = new DB(m_cardPath, m_tSQL);
             m_dataRecords.Initialise(username, password, -1);
         }
