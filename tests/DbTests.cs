@@ -124,9 +124,9 @@ namespace BackEnd.Tests
                 Fixtures.Sql("CREATE TABLE ADDR (PID INT, CITY VARCHAR(50))");
                 DB db = Open(Config(new[] { "KEYTABLENAME", "PEOPLE", "TABLEKEY", "PID" },
                     new[] { "PEOPLE", "PID", "PEOPLE", "NAME", "ADDR", "PID", "ADDR", "CITY" }, "PID", "PID", "ADDR"));
-                db.SetField("USERINFO1", 7);
+                db.SetField("USERINFO1", 1000);
                 db.SetField("USERINFO2", "Ann");
-                db.SetField("USERINFO3", 7);
+                db.SetField("USERINFO3", 1000);
                 db.SetField("USERINFO4", "Leeds");
                 Assert.True(db.Save(3));
                 db.SetField("USERINFO2", "Bob");
@@ -136,6 +136,9 @@ namespace BackEnd.Tests
                 Assert.Equal("Bob", db.GetField("USERINFO2"));
                 Assert.Equal("York", db.GetField("USERINFO4"));
                 Assert.Equal(1, Count("ADDR"));
+                // The key field was read as numeric, so a formatted number finds the record
+                Assert.True(db.SetCardNumber("1,000", 4));
+                Assert.True(db.Read(4));
             });
         }
 
