@@ -21,6 +21,7 @@ namespace BackEnd.Tests
             string encrypted = Cryptography.Encrypt("card 42", OtherKey);
             Assert.NotEqual(Cryptography.Encrypt("card 42"), encrypted);
             Assert.Equal("card 42", Cryptography.Decrypt(encrypted, OtherKey));
+            Assert.Equal("Zoë Müller", Cryptography.Decrypt(Cryptography.Encrypt("Zoë Müller")));
         }
 
         [Fact]

@@ -89,13 +89,14 @@ namespace quateNia.Key
 
 				// Create the encrypter to encode the text, using the key and
 				// the generated IV array.
-				ICryptoTransform transform = rijnManaged.CreateEncryptor(keyBytes, ivBytes);
+				using (ICryptoTransform transform = rijnManaged.CreateEncryptor(keyBytes, ivBytes))
+				{
+					// Get the text bytes from the specified string
+					byte[] textBytes = Encoding.UTF8.GetBytes(token);
 
-				// Get the text bytes from the specified string
-				byte[] textBytes = Encoding.ASCII.GetBytes(token);
-
-				// Encrypt the string
-				return Convert.ToBase64String(transform.TransformFinalBlock(textBytes, 0, textBytes.Length));
+					// Encrypt the string
+					return Convert.ToBase64String(transform.TransformFinalBlock(textBytes, 0, textBytes.Length));
+				}
 			}
 			catch (CryptographicException cryptExc)
 			{
@@ -149,15 +150,16 @@ namespace quateNia.Key
 
 				// Create the decrypter to encode the text, using the key and
 				// the generated IV array.
-				ICryptoTransform transform = rijnManaged.CreateDecryptor(keyBytes, ivBytes);
+				using (ICryptoTransform transform = rijnManaged.CreateDecryptor(keyBytes, ivBytes))
+				{
+					// Get the buffer from the Base64 encoded string.
+					// Method will throw a Format error if the specified string is
+					// not a valid Base64 encoded string
+					byte[] cryptBytes = Convert.FromBase64String(token);
 
-				// Get the buffer from the Base64 encoded string.
-				// Method will throw a Format error if the specified string is
-				// not a valid Base64 encoded string
-				byte[] cryptBytes = Convert.FromBase64String(token);
-
-				// Decrypt the string
-				return Encoding.ASCII.GetString(transform.TransformFinalBlock(cryptBytes, 0, cryptBytes.Length));
+					// Decrypt the string
+					return Encoding.UTF8.GetString(transform.TransformFinalBlock(cryptBytes, 0, cryptBytes.Length));
+				}
 			}
 			catch (FormatException formatExc)
 			{
