@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using DAL;
@@ -85,6 +86,9 @@ namespace BackEnd.Tests
                 Assert.Equal(new DateTime(1990, 5, 6, 7, 8, 9), new DateTime(year, month, day, hour, minute, second));
                 Assert.False(db.Read(2));
                 Assert.Equal("", db.GetField("USERINFO2"));
+                // Card number 0 reads the first record
+                Assert.True(db.Read(0));
+                Assert.Equal("Ann", db.GetField("USERINFO2"));
             });
         }
 
@@ -93,7 +97,8 @@ namespace BackEnd.Tests
         {
             NoBoxes(() =>
             {
-                DB db = Cards();
+                string config = CardsConfig();
+                DB db = Open(config);
                 db.SetField("USERINFO1", "A1");
                 db.SetField("USERINFO2", "O'Hara");
                 db.SetField("USERINFO3", 42);
@@ -105,12 +110,37 @@ namespace BackEnd.Tests
                 Assert.Equal(42, db.GetFieldInt("USERINFO3"));
                 Assert.True(db.GetFieldBool("USERINFO7"));
                 Assert.Equal(new DateTime(2001, 2, 3, 4, 5, 6), Fixtures.Sql("SELECT BORN FROM CARDS"));
+                // A record read with a quote in its text and empty numbers is saved back as it is
+                Assert.True(db.Save(1));
+                Assert.Equal("O'Hara", Fixtures.Sql("SELECT NAME FROM CARDS WHERE PSYS_SERIAL = ?", 1));
                 db.New();
                 db.SetField("USERINFO1", "A1");
                 db.SetField("USERINFO2", "Bob");
+                db.SetField("USERINFO9", 2002, 3, 4, 5, 6, 7);
                 Assert.True(db.Save(1));
                 Assert.Equal(1, Count("CARDS"));
                 Assert.Equal("Bob", Fixtures.Sql("SELECT NAME FROM CARDS WHERE PSYS_SERIAL = ?", 1));
+                Assert.Equal(new DateTime(2002, 3, 4, 5, 6, 7), Fixtures.Sql("SELECT BORN FROM CARDS"));
+                // A number is saved the same where the culture writes a decimal comma
+                CultureInfo culture = CultureInfo.CurrentCulture;
+                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+                db.SetField("USERINFO6", 2.25);
+                bool saved = db.Save(1);
+                CultureInfo.CurrentCulture = culture;
+                Assert.True(saved);
+                Assert.Equal(2.25, Fixtures.Sql("SELECT WEIGHT FROM CARDS"));
+                // A text key with a quote finds its record again
+                SaveCard(db, "B'2", 2);
+                Assert.True(db.Read(2));
+                Assert.True(db.Save(2));
+                Assert.Equal(2, Count("CARDS"));
+                // With the key field type given, the fields read take their types from the record
+                DB typed = new DB(config, false);
+                Assert.True(typed.Initialise("", "", 0));
+                Assert.True(typed.Read(1));
+                typed.SetField("USERINFO2", "Cy");
+                Assert.True(typed.Save(1));
+                Assert.Equal("Cy", Fixtures.Sql("SELECT NAME FROM CARDS WHERE PSYS_SERIAL = ?", 1));
             });
         }
 

@@ -58,6 +58,8 @@ namespace quateNia.Database {
         private string m_basicSelect = "";
         private Hashtable m_insertCommands = new Hashtable();
         private Hashtable m_updateCommands = new Hashtable();
+        private Hashtable m_insertParameters = new Hashtable();    // Text values of the insert commands, in the order of their ? markers
+        private Hashtable m_updateParameters = new Hashtable();    // Text values of the update commands, in the order of their ? markers
 
         //
         // Database logins
@@ -185,6 +187,16 @@ namespace quateNia.Database {
         }
 
         /// <summary>
+        /// Pass the text values of a command built for a table as its parameters.
+        /// </summary>
+        private static void SetParameters(OdbcCommand command, object values) {
+            command.Parameters.Clear();
+            foreach (string value in (List<string>)values) {
+                command.Parameters.Add("@value", OdbcType.NVarChar).Value = value;
+            }
+        }
+
+        /// <summary>
         /// Format a numeric key value as an SQL number literal.
         /// </summary>
         private static string NumericText(string value) {
@@ -299,7 +311,7 @@ namespace quateNia.Database {
                 if (m_keyFieldNumeric) {
                     where = string.Format("[{0}].[{1}] = {2}", m_masterTableName, m_keyField, NumericText(keyValue));
                 } else {
-                    where = string.Format("[{0}].[{1}] = '{2}'", m_masterTableName, m_keyField, keyValue);
+                    where = string.Format("[{0}].[{1}] = ?", m_masterTableName, m_keyField);
                 }
                 if (m_relationships.Count > 0) {
                     sql = string.Format("{0} AND {1} ", m_basicSelect, where);
@@ -317,6 +329,9 @@ namespace quateNia.Database {
                 adapter.SelectCommand.Connection = m_connection;
                 adapter.SelectCommand.CommandType = CommandType.Text;
                 adapter.SelectCommand.CommandText = sql;
+                if (!m_keyFieldNumeric) {
+                    adapter.SelectCommand.Parameters.Add("@key", OdbcType.NVarChar).Value = keyValue;
+                }
                 DataSet dataSet = new DataSet();
                 adapter.Fill(dataSet, m_keyTable);
                 if (dataSet.Tables.Count > 0) {
@@ -334,6 +349,7 @@ namespace quateNia.Database {
                             // The key table is always updated first
                             command.CommandType = CommandType.Text;
                             command.CommandText = m_updateCommands[m_keyTable].ToString();
+                            SetParameters(command, m_updateParameters[m_keyTable]);
                             command.Connection = m_connection;
                             command.ExecuteNonQuery();
                             if (m_tables.Count > 1) {
@@ -341,6 +357,7 @@ namespace quateNia.Database {
                                     if (table.Key.ToString() != m_keyTable) {
                                         command.CommandType = CommandType.Text;
                                         command.CommandText = m_updateCommands[table.Key.ToString()].ToString();
+                                        SetParameters(command, m_updateParameters[table.Key.ToString()]);
                                         command.Transaction = transaction;
                                         command.ExecuteNonQuery();
                                     }
@@ -366,6 +383,7 @@ namespace quateNia.Database {
                             // The key table is always inserted first
                             command.CommandType = CommandType.Text;
                             command.CommandText = m_insertCommands[m_keyTable].ToString();
+                            SetParameters(command, m_insertParameters[m_keyTable]);
                             command.Connection = m_connection;
                             command.ExecuteNonQuery();
                             if (m_tables.Count > 1) {
@@ -373,6 +391,7 @@ namespace quateNia.Database {
                                     if (table.Key.ToString() != m_keyTable) {
                                         command.CommandType = CommandType.Text;
                                         command.CommandText = m_insertCommands[table.Key.ToString()].ToString();
+                                        SetParameters(command, m_insertParameters[table.Key.ToString()]);
                                         command.ExecuteNonQuery();
                                     }
                                 }
@@ -401,7 +420,7 @@ namespace quateNia.Database {
             bool status = false;
             try {
                 New();
-                string where = "";
+                string where = "1 = 1";
                 string sql = "";
                 if (recordNumber != 0) {
                     where = string.Format("[{0}].[PSYS_SERIAL] = {1}", m_masterTableName, recordNumber);
@@ -429,6 +448,7 @@ namespace quateNia.Database {
                     for (int column = 0; column < row.Table.Columns.Count; column++) {
                         if (m_fields.Count > column) {
                             m_fields[column].m_value = row[column];
+                            m_fields[column].m_type = row.Table.Columns[column].DataType;
                         }
                     }
                     m_recordNumber = (int)row["PSYS_SERIAL"];
@@ -634,7 +654,6 @@ namespace quateNia.Database {
                 adapter.Dispose();
                 connection.Close();
                 connection.Dispose();
-                status = true;
             } catch (Exception ex) {
                 DisplayException(ex);
             }
@@ -811,6 +830,7 @@ namespace quateNia.Database {
         private bool BuildUpdateSQLCommand(int recordNumber, string keyValue) {
             bool status = false;
             m_updateCommands.Clear();
+            m_updateParameters.Clear();
             try {
                 IDictionaryEnumerator table = m_tables.GetEnumerator();
                 while (table.MoveNext()) {
@@ -822,6 +842,7 @@ namespace quateNia.Database {
                         tableName = string.Format("[{0}].[{1}]", table.Value, table.Key);
                     }
                     sql.AppendFormat("{0} SET ", tableName);
+                    List<string> parameters = new List<string>();
                     bool hasField = false;
                     if (table.Key.ToString() == m_keyTable) {
                         sql.Append(string.Format("{0}.[PSYS_SERIAL] = {1}", tableName, recordNumber));
@@ -830,8 +851,8 @@ namespace quateNia.Database {
                     foreach (FieldValue field in m_fields) {
                         if (field.m_table == table.Key.ToString() && field.m_field.ToUpper() != "PSYS_SERIAL") {
                             string assignment = "";
-                            if (field.m_value != null) {
-                                assignment = string.Format("{0}.[{1}] = {2}", tableName, field.m_field, field.m_value.ToString());
+                            if (field.m_value != null && !(field.m_value is DBNull)) {
+                                assignment = string.Format("{0}.[{1}] = {2}", tableName, field.m_field, Convert.ToString(field.m_value, CultureInfo.InvariantCulture));
                                 if (field.m_type != null) {
                                     switch (field.m_type.FullName.ToLower()) {
                                         case "system.char":
@@ -840,7 +861,8 @@ namespace quateNia.Database {
                                             if (field.m_value.ToString().Length == 0) {
                                                 assignment = string.Format("{0}.[{1}] = NULL", tableName, field.m_field);
                                             } else {
-                                                assignment = string.Format("{0}.[{1}] = '{2}'", tableName, field.m_field, field.m_value.ToString());
+                                                assignment = string.Format("{0}.[{1}] = ?", tableName, field.m_field);
+                                                parameters.Add(field.m_value.ToString());
                                             }
                                             break;
                                         case "system.boolean":
@@ -854,7 +876,7 @@ namespace quateNia.Database {
                                         case "system.datetime":
                                         case "system.date":
                                             DateTime date = (DateTime)field.m_value;
-                                            assignment = string.Format("{0}.[{1}] = '{2}-{3}-{4} 00:00:00'", tableName, field.m_field, date.Year.ToString("0000"), date.Month.ToString("00"), date.Day.ToString("00"));
+                                            assignment = string.Format("{0}.[{1}] = '{2}-{3}-{4} {5}:{6}:{7}'", tableName, field.m_field, date.Year.ToString("0000"), date.Month.ToString("00"), date.Day.ToString("00"), date.Hour.ToString("00"), date.Minute.ToString("00"), date.Second.ToString("00"));
                                             break;
                                         default:
                                             break;
@@ -885,7 +907,8 @@ namespace quateNia.Database {
                         if (m_keyFieldNumeric) {
                             where = string.Format("[{0}] = {1}", foreignKey, NumericText(keyValue));
                         } else {
-                            where = string.Format("[{0}] = '{1}'", foreignKey, keyValue);
+                            where = string.Format("[{0}] = ?", foreignKey);
+                            parameters.Add(keyValue);
                         }
                     }
                     sql.AppendFormat(" WHERE {0}.{1}", tableName, where);
@@ -894,6 +917,7 @@ namespace quateNia.Database {
                         sql.Replace("]", "");
                     }
                     m_updateCommands[table.Key] = sql.ToString();
+                    m_updateParameters[table.Key] = parameters;
                 }
                 status = true;
             } catch (Exception ex) {
@@ -908,6 +932,7 @@ namespace quateNia.Database {
         private bool BuildInsertSQLCommand(int recordNumber) {
             bool status = false;
             m_insertCommands.Clear();
+            m_insertParameters.Clear();
             try {
                 IDictionaryEnumerator table = m_tables.GetEnumerator();
                 while (table.MoveNext()) {
@@ -919,6 +944,7 @@ namespace quateNia.Database {
                         tableName = string.Format("[{0}].[{1}]", table.Value, table.Key);
                     }
                     sql.AppendFormat("{0} ( ", tableName);
+                    List<string> parameters = new List<string>();
                     //
                     // Field names
                     bool hasField = false;
@@ -953,8 +979,8 @@ namespace quateNia.Database {
                                 sql.Append(", ");
                             }
                             string value = "NULL";
-                            if (field.m_value != null) {
-                                value = string.Format("{0}", field.m_value.ToString());
+                            if (field.m_value != null && !(field.m_value is DBNull)) {
+                                value = Convert.ToString(field.m_value, CultureInfo.InvariantCulture);
                                 if (field.m_type != null) {
                                     switch (field.m_type.FullName.ToLower()) {
                                         case "system.boolean":
@@ -968,7 +994,8 @@ namespace quateNia.Database {
                                         case "system.char":
                                         case "system.object":
                                         case "system.string":
-                                            value = string.Format("'{0}'", field.m_value.ToString());
+                                            value = "?";
+                                            parameters.Add(field.m_value.ToString());
                                             break;
                                         case "system.date":
                                             DateTime date = (DateTime)field.m_value;
@@ -992,6 +1019,7 @@ namespace quateNia.Database {
                         sql.Replace("]", "");
                     }
                     m_insertCommands[table.Key] = sql.ToString();
+                    m_insertParameters[table.Key] = parameters;
                 }
                 status = true;
             } catch (Exception ex) {
@@ -1246,7 +1274,7 @@ namespace quateNia.Database {
                 DataSet dataSet = new DataSet();
                 adapter.Fill(dataSet);
                 if (dataSet.Tables.Count > 0 && dataSet.Tables[0].Rows.Count > 0) {
-                    byte[] content = (byte[])dataSet.Tables[0].Rows[0][photoField];
+                    byte[] content = dataSet.Tables[0].Rows[0][photoField] as byte[];
                     if (content != null) {
                         long offset = 0;
                         if (isOLE) {
@@ -1452,7 +1480,6 @@ namespace quateNia.Database {
         }
 
         public bool SetField(string field, string value) {
-            value = value.Replace("'", "''");
             object objectValue = value;
             return SetField(field, objectValue);
         }
