@@ -9,5 +9,5 @@ mariadb backend_tests < sample.sql
 rm -f bin/samplecard.db
 dotnet build Example.csproj
 python3 -c "import sqlite3, sys; db = sqlite3.connect(sys.argv[1]); [db.executescript(open(f).read()) for f in sys.argv[2:]]; db.commit()" \
-  bin/samplecard.db ../002_quateNiaDatabase/cardconfig.sql samplecard.sql
+  bin/samplecard.db ../quateNia.Database/cardconfig.sql samplecard.sql
 xvfb-run -a mono bin/Debug/net48/Example.exe bin/samplecard.db
