@@ -1045,7 +1045,7 @@ namespace quateNia.Database {
                     if (table.Value.ToString() == "") {
                         sql = string.Format("SELECT * FROM [{0}]", table.Key);
                     } else {
-                        sql = string.Format("SELECT * FROM [{0}].[{1}]", table.Value.ToString(), table.Key);
+                        sql = string.Format("SELECT * FROM [{0}].[{1}]", table.Value, table.Key);
                     }
                     if (!m_isTSql) {
                         sql = sql.Replace("[", "");
@@ -1515,8 +1515,7 @@ namespace quateNia.Database {
         }
 
         public bool SetField(string field, int year, int month, int day, int hour, int minute, int second) {
-            DateTime date = new DateTime(year, month, day, hour, minute, second);
-            object objectValue = date;
+            object objectValue = new DateTime(year, month, day, hour, minute, second);
             return SetField(field, objectValue);
         }
 

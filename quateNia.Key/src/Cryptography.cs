@@ -189,7 +189,7 @@ namespace quateNia.Key
 		static byte[] GenerateIVFromKey(byte[] keyBytes)
 		{
 			// The IV must be half the length of the key.
-			byte[] ivBytes = new Byte[Convert.ToInt32(keyBytes.Length / 2)];
+			byte[] ivBytes = new Byte[keyBytes.Length / 2];
 
 			// Create a variable that stores the end index of the key.
 			// We will move this pointer get unique values from the key.
